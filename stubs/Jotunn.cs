@@ -17,9 +17,9 @@ namespace Jotunn.Managers
 
         public static PrefabManager Instance { get; } = new PrefabManager();
 
-        // Raised once the game's prefabs are loaded.
         public static event Action OnVanillaPrefabsAvailable;
 
+        // Raises OnVanillaPrefabsAvailable, as Jotunn does once the game's prefabs are loaded; the host calls it here.
         public static void InvokeOnVanillaPrefabsAvailable()
         {
             OnVanillaPrefabsAvailable?.Invoke();
