@@ -20,9 +20,7 @@ namespace UnityEngine
 
             foreach (Component component in original.GetComponentsInChildren<Component>(true))
             {
-                Component componentCopy = (Component)Activator.CreateInstance(component.GetType(), true);
-                CopyFields(component, componentCopy);
-                copy.Attach(componentCopy);
+                copy.Attach((Component)CopyObject(component));
             }
 
             return copy;
@@ -58,8 +56,13 @@ namespace UnityEngine
                 return arrayCopy;
             }
 
-            object copy = Activator.CreateInstance(value.GetType(), true);
-            CopyFields(value, copy);
+            return CopyObject(value);
+        }
+
+        private static object CopyObject(object source)
+        {
+            object copy = Activator.CreateInstance(source.GetType(), true);
+            CopyFields(source, copy);
             return copy;
         }
     }
