@@ -243,7 +243,7 @@ namespace QuaveTro
                     "Damage: Blunt " + bluntDamage + ", " +
                     "Chop " + chopDamage + ", Pickaxe " + pickaxeDamage + ". " +
                     "Requirements: " + amount1 + " " + requirement1 + ", " +
-                    amount2 + " " + requirement2 + ". Output: 10.");
+                    amount2 + " " + requirement2 + ". Output: " + itemConfig.Amount + ".");
             }
             catch (Exception ex)
             {
